@@ -143,7 +143,7 @@ public class P2PSync : IDisposable
             WebSocketReceiveResult result;
             do
             {
-                result = await _ws.ReceiveAsync(buffer, _cts.Token);
+                result = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), _cts.Token);
                 // A close frame ends the loop, and Start then reconnects.
                 if (result.MessageType == WebSocketMessageType.Close) return;
                 ms.Write(buffer, 0, result.Count);
@@ -412,7 +412,7 @@ public class P2PSync : IDisposable
             Buffer.BlockCopy(codeBytes, 0, payload, 0, codeBytes.Length);
             Buffer.BlockCopy(chunk, 0, payload, codeBytes.Length, read);
 
-            await _ws.SendAsync(payload, WebSocketMessageType.Binary, true, _cts.Token);
+            await _ws.SendAsync(new ArraySegment<byte>(payload), WebSocketMessageType.Binary, true, _cts.Token);
             // Drives the progress check below, which only runs for files over 1,000,000 bytes. For
             // 5,000,000 bytes the step is 500,000, and after 8 chunks sent is 524,288, whose
             // remainder 24,288 is under CHUNK_SIZE, so 10% is shown.
@@ -550,7 +550,7 @@ public class P2PSync : IDisposable
         // Messages for a closed socket are dropped without error.
         if (_ws?.State != WebSocketState.Open) return;
         var json = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(obj));
-        await _ws.SendAsync(json, WebSocketMessageType.Text, true, _cts.Token);
+        await _ws.SendAsync(new ArraySegment<byte>(json), WebSocketMessageType.Text, true, _cts.Token);
     }
 
     /// <summary>

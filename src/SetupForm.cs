@@ -86,7 +86,7 @@ public class SetupForm : Form
         py += 38;
         panelCloud.Controls.Add(new Label { Text = "رمز الربط (Token):", Location = new Point(20, py), AutoSize = true });
         py += 25;
-        txtToken = new TextBox { Location = new Point(20, py), Size = new Size(460, 28), RightToLeft = RightToLeft.No, PlaceholderText = "يُعطى من مدير النظام" };
+        txtToken = new TextBox { Location = new Point(20, py), Size = new Size(460, 28), RightToLeft = RightToLeft.No };
         panelCloud.Controls.Add(txtToken);
         py += 38;
         panelCloud.Controls.Add(new Label { Text = "مجلد الحفظ المحلي:", Location = new Point(20, py), AutoSize = true });
