@@ -1,0 +1,59 @@
+/*
+ * Cloud sync and sync reports against the relay stand-in, called as TrayApp.RunSync calls them.
+ */
+using Xunit;
+
+namespace HydraBackup;
+
+public class RelayTests : IClassFixture<RelayProcess>, IDisposable
+{
+    private readonly RelayProcess relay;
+    private readonly string dest = Path.Combine(Path.GetTempPath(), "hb-cloud-" + Guid.NewGuid().ToString("N"));
+
+    public RelayTests(RelayProcess relay) => this.relay = relay;
+
+    public void Dispose()
+    {
+        if (Directory.Exists(dest)) Directory.Delete(dest, true);
+    }
+
+    private BackupConfig Config(string token) =>
+        new() { Mode = "cloud", ClientId = "acme", AgentToken = token, DestPath = dest, RelayUrl = relay.Url };
+
+    [Fact]
+    public async Task CloudSyncDownloadsListedFilesThenSkipsThem()
+    {
+        var bytes = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+        File.WriteAllBytes(Path.Combine(relay.Dir, "db.bak"), bytes);
+        File.WriteAllText(Path.Combine(relay.Dir, "site.zip"), "zip");
+
+        var first = await CloudSync.Run(Config(RelayProcess.Token));
+        Assert.True(first.Success, first.Error);
+        Assert.Equal(2, first.FilesCopied);
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dest, "db.bak")));
+        Assert.Equal("zip", File.ReadAllText(Path.Combine(dest, "site.zip")));
+
+        var second = await CloudSync.Run(Config(RelayProcess.Token));
+        Assert.Equal(0, second.FilesCopied);
+        Assert.Equal(2, second.FilesSkipped);
+    }
+
+    [Fact]
+    public async Task CloudSyncWithWrongTokenFails()
+    {
+        var result = await CloudSync.Run(Config("wrong"));
+        Assert.False(result.Success);
+        Assert.NotNull(result.Error);
+    }
+
+    [Fact]
+    public async Task SyncReportReachesRelay()
+    {
+        await RelayReporter.Report(Config(RelayProcess.Token), new SyncResult { Success = true, FilesCopied = 3 });
+
+        var report = File.ReadAllText(Path.Combine(relay.Dir, "reports.jsonl"));
+        Assert.Contains("\"client_id\":\"acme\"", report);
+        Assert.Contains("\"success\":true", report);
+        Assert.Contains("\"files_copied\":3", report);
+    }
+}
