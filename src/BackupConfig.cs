@@ -1,7 +1,7 @@
 /*
  * Holds the tool's settings and keeps them as indented JSON next to the executable. Save ignores
- * any write error. Load returns null when the file is missing, can't be read or parsed, or has an
- * empty SourcePath, and Program treats null as a first run.
+ * any write error. Load returns null when the file is missing, can't be read or parsed, or has
+ * neither folder set, and Program treats null as a first run.
  */
 using System.Text.Json;
 
@@ -42,9 +42,9 @@ public class BackupConfig
         {
             var json = File.ReadAllText(ConfigPath);
             var cfg = JsonSerializer.Deserialize<BackupConfig>(json);
-            // A config with an empty SourcePath counts as absent, so such a file sends the user
-            // back to the setup dialog.
-            return cfg != null && !string.IsNullOrEmpty(cfg.SourcePath) ? cfg : null;
+            // Cloud and P2P-receiver configs keep their folder in DestPath only, so a config counts
+            // as absent, and sends the user back to the setup dialog, only with neither folder set.
+            return cfg != null && (!string.IsNullOrEmpty(cfg.SourcePath) || !string.IsNullOrEmpty(cfg.DestPath)) ? cfg : null;
         }
         catch { return null; }
     }

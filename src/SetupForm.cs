@@ -185,12 +185,13 @@ public class SetupForm : Form
         // All validation and saving happens in OnStart; the dialog closes only from there.
         btnStart.Click += OnStart;
         Controls.Add(btnStart);
+        ToggleMode();
     }
 
     private void ToggleMode()
     {
-        // Each panel's visibility is set straight from its radio button, so the visible panel
-        // always follows the checked mode once a change has fired.
+        // Each panel's visibility is set straight from its radio button. The constructor calls
+        // this once, so the visible panel follows the checked mode from the start.
         panelP2P.Visible = rbP2P.Checked;
         panelCloud.Visible = rbCloud.Checked;
         panelLocal.Visible = rbLocal.Checked;
