@@ -29,7 +29,7 @@ public class RelayTests : IClassFixture<RelayProcess>, IDisposable
 
         var first = await CloudSync.Run(Config(RelayProcess.Token));
         Assert.True(first.Success, first.Error);
-        Assert.Equal(2, first.FilesCopied);
+        Assert.Equal((2, 5003L), (first.FilesCopied, first.BytesCopied));
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dest, "db.bak")));
         Assert.Equal("zip", File.ReadAllText(Path.Combine(dest, "site.zip")));
 
