@@ -113,8 +113,8 @@ public static class CloudSync
                     using var fs = File.Create(localPath);
                     await stream.CopyToAsync(fs);
                     downloaded++;
-                    // The byte total counts what was written to the file, buffered bytes included, not the
-                    // size in the listing.
+                    // The byte total counts what was written to the file, buffered bytes included,
+                    // not the size in the listing.
                     totalBytes += fs.Length;
                     log?.Invoke($"  ✅ {name}");
                 }

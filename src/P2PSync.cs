@@ -20,7 +20,11 @@ public class P2PSync : IDisposable
     /// messages are rebuilt from several reads.
     /// </summary>
     private const int CHUNK_SIZE = 64 * 1024;
-    private const string RELAY_WS = "wss://relay.example/ws"; // Always use main relay for pairing
+    /// <summary>
+    /// The relay's WebSocket address, taken from RelayUrl: https becomes wss and http becomes ws,
+    /// then /ws, so the default RelayUrl gives wss://relay.example/ws.
+    /// </summary>
+    private string RELAY_WS => System.Text.RegularExpressions.Regex.Replace(_config.RelayUrl, "^http", "ws") + "/ws";
 
     private readonly BackupConfig _config;
     private readonly Action<string> _log;
@@ -304,7 +308,9 @@ public class P2PSync : IDisposable
             await Task.Delay(2000); // give receiver time to set up
             foreach (var file in existingFiles)
             {
-                // Stops early when unpaired or disposed.
+                // Each file waits for the receiver's answer to the one before, which clears
+                // _transferring, so the pass doesn't skip it. Stops early when unpaired or disposed.
+                while (_transferring && _paired && !_cts.IsCancellationRequested) await Task.Delay(200);
                 if (_cts.IsCancellationRequested || !_paired) break;
                 try { await SendFile(file); }
                 catch (Exception ex) { _log($"[P2P] خطأ إرسال {Path.GetFileName(file)}: {ex.Message}"); }

@@ -1,5 +1,5 @@
 /*
- * Cloud sync and sync reports against the relay stand-in, called as TrayApp.RunSync calls them.
+ * Cloud sync, sync reports and P2P pairing against the relay stand-in, called as TrayApp calls them.
  */
 using Xunit;
 
@@ -55,5 +55,30 @@ public class RelayTests : IClassFixture<RelayProcess>, IDisposable
         Assert.Contains("\"client_id\":\"acme\"", report);
         Assert.Contains("\"success\":true", report);
         Assert.Contains("\"files_copied\":3", report);
+    }
+
+    [Fact]
+    public async Task P2PSenderSendsItsFolderToTheReceiver()
+    {
+        var from = Directory.CreateDirectory(Path.Combine(dest, "sender")).FullName;
+        var to = Path.Combine(dest, "receiver");
+        var bytes = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
+        File.WriteAllBytes(Path.Combine(from, "db.bak"), bytes);
+        var other = bytes.Select(b => (byte)~b).ToArray();
+        File.WriteAllBytes(Path.Combine(from, "site.zip"), other);
+        File.WriteAllText(Path.Combine(from, "tiny.txt"), "under 1024 bytes");
+        var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+        using var sender = new P2PSync(new BackupConfig { Mode = "p2p", P2PRole = "sender", PairCode = "ABC234", SourcePath = from, RelayUrl = relay.Url }, log.Enqueue, _ => { });
+        using var receiver = new P2PSync(new BackupConfig { Mode = "p2p", P2PRole = "receiver", PairCode = "ABC234", DestPath = to, RelayUrl = relay.Url }, _ => { }, _ => { });
+        _ = Task.Run(() => sender.Start());
+        _ = Task.Run(() => receiver.Start());
+        bool Logged(string text) => log.Any(line => line.Contains(text));
+        for (var i = 0; i < 300 && !(Logged("أكد استلام: db.bak") && Logged("أكد استلام: site.zip") && Logged("(صغير جداً): tiny.txt")); i++)
+            await Task.Delay(100);
+
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(to, "db.bak")));
+        Assert.Equal(other, File.ReadAllBytes(Path.Combine(to, "site.zip")));
+        Assert.Equal(new[] { "db.bak", "site.zip" }, Directory.GetFiles(to).Select(Path.GetFileName).OrderBy(n => n));
     }
 }
