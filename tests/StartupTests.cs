@@ -50,6 +50,7 @@ public class StartupTests : IDisposable
         var dest = Path.Combine(root, "dest");
         Assert.Equal((null, "حدد مجلد الوجهة"), Submit(("rbLocal", ""), ("txtSource", root)));
         Assert.Equal((null, "المصدر والوجهة لا يمكن أن يكونا نفس المجلد"), Submit(("rbLocal", ""), ("txtSource", root), ("txtDest", root + " ")));
+        Assert.Equal((null, "أدخل رمز الربط"), Submit(("rbCloud", ""), ("txtClientName", "Acme"), ("txtDestCloud", root)));
         Assert.Equal((null, "كود الربط يجب أن يكون 6 أحرف"), Submit(("txtPairCode", "ABCDE"), ("txtP2PFolder", root)));
 
         var local = Submit(("rbLocal", ""), ("txtSource", root), ("txtDest", dest)).Result;
