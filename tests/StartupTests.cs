@@ -65,7 +65,8 @@ public class StartupTests : IDisposable
         Assert.Equal("tok", BackupConfig.Load()?.AgentToken);
 
         Submit(("rbReceiver", ""), ("txtPairCode", "ABC234"), ("txtP2PFolder", root));
-        Assert.Equal(("receiver", root), (BackupConfig.Load()?.P2PRole, BackupConfig.Load()?.DestPath));
+        var receiver = BackupConfig.Load();
+        Assert.Equal(("receiver", root), (receiver?.P2PRole, receiver?.DestPath));
     }
 
     [Fact]
