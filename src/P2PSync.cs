@@ -39,10 +39,16 @@ public class P2PSync : IDisposable
     private bool _paired;
     /// <summary>
     /// Allows one outgoing file at a time. SendFile sets it, and it is cleared by the receiver's
-    /// done or error reply, by a socket lost mid-file, or by a reconnect. Files offered while it is
-    /// set are skipped, not queued.
+    /// done or error reply, by a socket lost mid-file, by a send that throws, or by a reconnect.
+    /// Files offered while it is set are skipped, not queued.
     /// </summary>
     private bool _transferring;
+    private readonly object _transferLock = new();
+    /// <summary>
+    /// A WebSocket takes one send at a time, and the message loop, the watcher's sends and the
+    /// pass over existing files all send, so each SendAsync waits here for the one before.
+    /// </summary>
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     // Receiver state
     private string _receiveFileName = "";
@@ -55,6 +61,11 @@ public class P2PSync : IDisposable
     private FileStream? _receiveStream;
     private long _receivedBytes;
     private long _expectedSize;
+    /// <summary>
+    /// The answer to a file that was skipped or couldn't be opened at its start. It is sent at the
+    /// file's end, once the sender's chunks for it are past, so they can't reach its next file.
+    /// </summary>
+    private object? _pendingReply;
 
     private static readonly string LogFile = Path.Combine(AppContext.BaseDirectory, "hydrabackup.log");
 
@@ -227,12 +238,26 @@ public class P2PSync : IDisposable
                 _log($"[P2P] خطأ: {msg.GetProperty("error").GetString()}");
                 break;
 
+            // A start or end that fails on the disk, such as a temp file that can't be created or
+            // moved into place, is answered with an error, which frees the sender.
             case "p2p_file_start":
-                await HandleFileStart(msg);
+                try { await HandleFileStart(msg); }
+                catch (Exception ex)
+                {
+                    _receiveStream?.Dispose();
+                    _receiveStream = null;
+                    _log($"[P2P] ❌ {_receiveFileName}: {ex.Message}");
+                    _pendingReply = new { type = "p2p_file_error", name = _receiveFileName, error = ex.Message };
+                }
                 break;
 
             case "p2p_file_end":
-                await HandleFileEnd(msg);
+                try { await HandleFileEnd(msg); }
+                catch (Exception ex)
+                {
+                    _log($"[P2P] ❌ {_receiveFileName}: {ex.Message}");
+                    await Send(new { type = "p2p_file_error", name = _receiveFileName, error = ex.Message });
+                }
                 break;
 
             case "p2p_file_done":
@@ -313,7 +338,7 @@ public class P2PSync : IDisposable
                 while (_transferring && _paired && !_cts.IsCancellationRequested) await Task.Delay(200);
                 if (_cts.IsCancellationRequested || !_paired) break;
                 try { await SendFile(file); }
-                catch (Exception ex) { _log($"[P2P] خطأ إرسال {Path.GetFileName(file)}: {ex.Message}"); }
+                catch (Exception ex) { _transferring = false; _log($"[P2P] خطأ إرسال {Path.GetFileName(file)}: {ex.Message}"); }
             }
             _log("[P2P] انتهت مراجعة الملفات الموجودة");
         });
@@ -332,7 +357,10 @@ public class P2PSync : IDisposable
         await Task.Delay(5000); // wait for file to finish writing
 
         if (!_paired || _cts.IsCancellationRequested) return;
-        await SendFile(filePath);
+        // This runs from the watcher's async void handlers, where an escaping exception would end
+        // the process; a failed send frees the next one, as in the pass over existing files.
+        try { await SendFile(filePath); }
+        catch (Exception ex) { _transferring = false; _log($"[P2P] خطأ إرسال {Path.GetFileName(filePath)}: {ex.Message}"); }
     }
 
     private async Task SendFile(string filePath)
@@ -379,7 +407,12 @@ public class P2PSync : IDisposable
             return;
         }
 
-        _transferring = true;
+        // Claimed under a lock, so two sends that both passed the check above can't both start.
+        lock (_transferLock)
+        {
+            if (_transferring) return;
+            _transferring = true;
+        }
         var fileName = fi.Name;
         // The hash is taken before streaming, so a file that changes during the send fails the
         // receiver's check with "Hash mismatch".
@@ -418,7 +451,9 @@ public class P2PSync : IDisposable
             Buffer.BlockCopy(codeBytes, 0, payload, 0, codeBytes.Length);
             Buffer.BlockCopy(chunk, 0, payload, codeBytes.Length, read);
 
-            await _ws.SendAsync(new ArraySegment<byte>(payload), WebSocketMessageType.Binary, true, _cts.Token);
+            await _sendLock.WaitAsync();
+            try { await _ws.SendAsync(new ArraySegment<byte>(payload), WebSocketMessageType.Binary, true, _cts.Token); }
+            finally { _sendLock.Release(); }
             // Drives the progress check below, which only runs for files over 1,000,000 bytes. For
             // 5,000,000 bytes the step is 500,000, and after 8 chunks sent is 524,288, whose
             // remainder 24,288 is under CHUNK_SIZE, so 10% is shown.
@@ -447,6 +482,7 @@ public class P2PSync : IDisposable
         _expectedHash = msg.TryGetProperty("sha256", out var h) ? h.GetString() ?? "" : "";
         _receiveFileName = name;
         _expectedSize = size;
+        _pendingReply = null;
 
         var destDir = _config.DestPath;
         if (!Directory.Exists(destDir)) Directory.CreateDirectory(destDir);
@@ -463,10 +499,10 @@ public class P2PSync : IDisposable
         // Skip if exists with same size
         if (File.Exists(destPath) && new FileInfo(destPath).Length == _expectedSize)
         {
-            // Nothing is opened, so when no earlier transfer is open the sender's chunks find no
-            // stream and its p2p_file_end is ignored.
+            // Nothing is opened, so the sender's chunks find no stream, and the done reply waits
+            // for its p2p_file_end.
             _log($"[P2P] تخطي (موجود): {name}");
-            await Send(new { type = "p2p_file_done", name, verified = true, skipped = true });
+            _pendingReply = new { type = "p2p_file_done", name, verified = true, skipped = true };
             return;
         }
 
@@ -506,7 +542,12 @@ public class P2PSync : IDisposable
     /// </summary>
     private async Task HandleFileEnd(JsonElement msg)
     {
-        if (_receiveStream == null) return;
+        if (_receiveStream == null)
+        {
+            if (_pendingReply != null) await Send(_pendingReply);
+            _pendingReply = null;
+            return;
+        }
 
         await _receiveStream.FlushAsync();
         _receiveStream.Dispose();
@@ -538,7 +579,7 @@ public class P2PSync : IDisposable
         // Move to final location
         try { if (File.Exists(destPath)) File.Delete(destPath); } catch { }
         // The two-argument File.Move throws if the target exists, hence the delete. If that delete
-        // failed, this throws into MessageLoop's catch and no reply is sent.
+        // failed, this throws, and HandleMessage answers with an error.
         File.Move(_receiveTempPath, destPath);
 
         _log($"[P2P] ✅ تم استلام: {name} ({SyncEngine.FormatSize(_receivedBytes)})");
@@ -556,7 +597,9 @@ public class P2PSync : IDisposable
         // Messages for a closed socket are dropped without error.
         if (_ws?.State != WebSocketState.Open) return;
         var json = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(obj));
-        await _ws.SendAsync(new ArraySegment<byte>(json), WebSocketMessageType.Text, true, _cts.Token);
+        await _sendLock.WaitAsync();
+        try { await _ws.SendAsync(new ArraySegment<byte>(json), WebSocketMessageType.Text, true, _cts.Token); }
+        finally { _sendLock.Release(); }
     }
 
     /// <summary>

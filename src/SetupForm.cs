@@ -262,9 +262,8 @@ public class SetupForm : Form
         {
             if (string.IsNullOrWhiteSpace(txtSource.Text)) { lblStatus.Text = "حدد مجلد المصدر"; return; }
             if (string.IsNullOrWhiteSpace(txtDest.Text)) { lblStatus.Text = "حدد مجلد الوجهة"; return; }
-            // This is a plain string comparison after trimming, so two paths count as the same
-            // only when their text matches exactly.
-            if (txtSource.Text.Trim() == txtDest.Text.Trim()) { lblStatus.Text = "المصدر والوجهة لا يمكن أن يكونا نفس المجلد"; return; }
+            // Letter case and a trailing separator are ignored, as Windows paths ignore them.
+            if (string.Equals(txtSource.Text.Trim().TrimEnd('\\', '/'), txtDest.Text.Trim().TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)) { lblStatus.Text = "المصدر والوجهة لا يمكن أن يكونا نفس المجلد"; return; }
 
             Result = new BackupConfig
             {
