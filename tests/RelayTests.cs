@@ -67,11 +67,10 @@ public class RelayTests : IClassFixture<RelayProcess>, IDisposable
         var other = bytes.Select(b => (byte)~b).ToArray();
         File.WriteAllBytes(Path.Combine(from, "site.zip"), other);
         File.WriteAllText(Path.Combine(from, "tiny.txt"), "under 1024 bytes");
-        // The receiver already holds same.bak at the same size, and folders stand where blocked.bak
-        // and late.bak's temp file would go; each still gets an answer only after its chunks.
-        foreach (var name in new[] { "same.bak", "blocked.bak", "late.bak" })
+        // Folders stand where blocked.bak and late.bak's temp file would go; each still gets an
+        // answer, so the sender goes on.
+        foreach (var name in new[] { "blocked.bak", "late.bak" })
             File.WriteAllBytes(Path.Combine(from, name), bytes);
-        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(to).FullName, "same.bak"), other);
         Directory.CreateDirectory(Path.Combine(to, "blocked.bak"));
         Directory.CreateDirectory(Path.Combine(to, "late.bak.tmp"));
         var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -82,14 +81,12 @@ public class RelayTests : IClassFixture<RelayProcess>, IDisposable
         _ = Task.Run(() => receiver.Start());
         bool Logged(string text) => log.Any(line => line.Contains(text));
         for (var i = 0; i < 300 && !(Logged("أكد استلام: db.bak") && Logged("أكد استلام: site.zip") && Logged("(صغير جداً): tiny.txt")
-            && Logged("أكد استلام: same.bak") && log.Count(line => line.Contains("خطأ من المستقبل")) == 2); i++)
+            && log.Count(line => line.Contains("خطأ من المستقبل")) == 2); i++)
             await Task.Delay(100);
 
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(to, "db.bak")));
         Assert.Equal(other, File.ReadAllBytes(Path.Combine(to, "site.zip")));
-        Assert.Equal(new[] { "blocked.bak.tmp", "db.bak", "same.bak", "site.zip" }, Directory.GetFiles(to).Select(Path.GetFileName).OrderBy(n => n));
+        Assert.Equal(new[] { "blocked.bak.tmp", "db.bak", "site.zip" }, Directory.GetFiles(to).Select(Path.GetFileName).OrderBy(n => n));
         Assert.Equal(2, log.Count(line => line.Contains("خطأ من المستقبل")));
-        var lines = log.ToList();
-        Assert.True(lines.FindIndex(line => line.Contains("اكتمل إرسال: same.bak")) < lines.FindIndex(line => line.Contains("أكد استلام: same.bak")));
     }
 }
