@@ -62,8 +62,8 @@ public static class CloudSync
                 return result;
             }
 
-            var serverFiles = new HashSet<string>(
-                Directory.GetFiles(config.DestPath).Select(Path.GetFileName).Where(f => f != null).Cast<string>(),
+            var localFiles = new HashSet<string>(
+                Directory.GetFiles(config.DestPath).Select(Path.GetFileName),
                 StringComparer.OrdinalIgnoreCase);
 
             int downloaded = 0;
@@ -127,7 +127,6 @@ public static class CloudSync
 
             result.FilesCopied = downloaded;
             result.BytesCopied = totalBytes;
-            result.FilesSkipped = result.FilesSkipped;
             // Success means the list was processed; failed downloads stay in Errors and don't
             // clear it.
             result.Success = true;
