@@ -24,7 +24,7 @@ public class P2PSync : IDisposable
     /// The relay's WebSocket address, taken from RelayUrl: https becomes wss and http becomes ws,
     /// then /ws, so the default RelayUrl gives wss://relay.example/ws.
     /// </summary>
-    private string RELAY_WS => System.Text.RegularExpressions.Regex.Replace(_config.RelayUrl, "^http", "ws") + "/ws";
+    private string RelayWebSocketUrl => System.Text.RegularExpressions.Regex.Replace(_config.RelayUrl, "^http", "ws") + "/ws";
 
     private readonly BackupConfig _config;
     private readonly Action<string> _log;
@@ -124,11 +124,11 @@ public class P2PSync : IDisposable
         _ws?.Dispose();
         _ws = new ClientWebSocket();
 
-        _log($"[P2P] جاري الاتصال بـ {RELAY_WS}...");
+        _log($"[P2P] جاري الاتصال بـ {RelayWebSocketUrl}...");
 
         try
         {
-            await _ws.ConnectAsync(new Uri(RELAY_WS), _cts.Token);
+            await _ws.ConnectAsync(new Uri(RelayWebSocketUrl), _cts.Token);
         }
         catch (Exception ex)
         {
