@@ -475,8 +475,8 @@ public class P2PSync : IDisposable
     // ═══════════════════════════════════════════════════
     private async Task HandleFileStart(JsonElement msg)
     {
-        // Name and size must be present; if either is missing this throws and MessageLoop discards
-        // the message.
+        // Name and size must be present; if either is missing this throws, and HandleMessage keeps
+        // an error to answer at the file's end.
         var name = msg.GetProperty("name").GetString()!;
         var size = msg.GetProperty("size").GetInt64();
         _expectedHash = msg.TryGetProperty("sha256", out var h) ? h.GetString() ?? "" : "";
